@@ -115,6 +115,11 @@ namespace ParseChanges
                     if (line != null) { sec.AddLine(line); }
                     line = srCasaChanges.ReadLine();
                 }
+                // Store the last section of the file, which no separator follows, under the same rule
+                if (sec != null && !htSecs.Contains(lSecDate))
+                {  htSecs.Add(lSecDate, sec);
+                   al.Add(lSecDate);
+                }
             }
 
             WriteOutSections(htSecs); // Write out all sections in sorted descending order

@@ -71,6 +71,24 @@ namespace ParseChanges.Tests
         }
 
         [Fact]
+        public void LastSectionIsKeptWithOrWithoutTrailingSeparator()
+        {
+            string[] lines = { Sep1, "Mon Mar  4 05:00:00 UTC 2013 - carol@example.com", "- newer",
+                Sep1, "Sun Mar  3 05:00:00 UTC 2013 - bob@example.com", "- last in file" };
+            string open = Write("open.changes", lines);
+            string closed = Write("closed.changes", lines);
+            File.AppendAllText(closed, Sep1 + "\n");
+
+            var (stdout, _) = Run(open);
+
+            Assert.Equal(
+                Sep1 + "\nMon Mar  4 05:00:00 UTC 2013 - carol@example.com\n\n- newer\n\n" +
+                Sep1 + "\nSun Mar  3 05:00:00 UTC 2013 - bob@example.com\n\n- last in file\n\n" +
+                Sep1 + "\n", stdout);
+            Assert.Equal(stdout, Run(closed).stdout);
+        }
+
+        [Fact]
         public void MissingFileIsReportedAndOthersAreMerged()
         {
             string changes = Write("one.changes",
