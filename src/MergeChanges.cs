@@ -76,7 +76,7 @@ namespace ParseChanges
                         line = srCasaChanges.ReadLine();
                     }
 
-                    if (line != null && line.Contains("@")) // Normally detects email name line @username
+                    if (line != null && line.Contains("@") && !sec.HasDateLine) // Detects the first email name line @username of a section
                     {
                         // The date is everything before the first '-'. It must split into at least
                         // six fields: weekday, month, day, time, zone, year. For example, "Mon Mar
@@ -115,6 +115,7 @@ namespace ParseChanges
                     if (line != null) { sec.AddLine(line); }
                     line = srCasaChanges.ReadLine();
                 }
+                srCasaChanges.Close();
                 // Store the last section of the file, which no separator follows, under the same rule
                 if (sec != null && !htSecs.Contains(lSecDate))
                 {  htSecs.Add(lSecDate, sec);
@@ -176,14 +177,19 @@ namespace ParseChanges
         private StringBuilder sb = new StringBuilder(); // Holds the lines of a section (everything after a separator)
 
         /// <summary>
+        /// True once the date line, the first '@' line, has been added. A later '@' line is a change line.
+        /// </summary>
+        public bool HasDateLine { get; private set; }
+
+        /// <summary>
         /// Adds a line to the buffer making a section of the commit file
         /// </summary>
         /// <param name="line"></param>
         public void AddLine(String line)
         {
-            // Empty lines are dropped, and a '@' line is followed by one blank line.
+            // Empty lines are dropped, and the date line is followed by one blank line.
             if (line.Length > 0) { sb.AppendLine(line); }
-            if (line.Contains("@")) { sb.AppendLine(); } // Add blank line for formatting
+            if (line.Contains("@") && !HasDateLine) { sb.AppendLine(); HasDateLine = true; } // Add blank line for formatting
         }
 
         /// <summary>

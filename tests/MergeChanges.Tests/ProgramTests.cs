@@ -51,9 +51,10 @@ namespace ParseChanges.Tests
         public void MergesNewestFirstByAdjustedTimeAndDropsRepeatedTime()
         {
             // Written order would be bob, alice, carol; IST and CET adjustments give carol, bob, alice.
+            // A change line with an address is kept as a change line, not read as a date line.
             string first = Write("first.changes",
                 Sep1, "Mon Mar  4 16:00:00 IST 2013 - bob@example.com", "", "- IST entry", "",
-                Sep1, "Mon Mar  4 10:15:00 CET 2013 - alice@example.com", "", "- CET entry", "",
+                Sep1, "Mon Mar  4 10:15:00 CET 2013 - alice@example.com", "", "- CET entry", "- patch from eve@example.com", "",
                 Sep1);
             string second = Write("second.changes",
                 Sep2, "Mon Mar  4 05:00:00 UTC 2013 - carol@example.com", "", "- UTC entry", "",
@@ -65,7 +66,7 @@ namespace ParseChanges.Tests
             Assert.Equal(
                 Sep2 + "\nMon Mar  4 05:00:00 UTC 2013 - carol@example.com\n\n- UTC entry\n\n" +
                 Sep1 + "\nMon Mar  4 16:00:00 IST 2013 - bob@example.com\n\n- IST entry\n\n" +
-                Sep1 + "\nMon Mar  4 10:15:00 CET 2013 - alice@example.com\n\n- CET entry\n\n" +
+                Sep1 + "\nMon Mar  4 10:15:00 CET 2013 - alice@example.com\n\n- CET entry\n- patch from eve@example.com\n\n" +
                 Sep1 + "\n", stdout);
             Assert.Equal("", stderr);
         }
