@@ -134,9 +134,9 @@ namespace ParseChanges
         /// <param name="ht"></param>
         private static void WriteOutSections(Hashtable ht)
         { // Sort descending
-            al.Sort();  
+            al.Sort();
             // Sorted ascending, so walking from the end prints the newest entry first.
-            for (int i = al .Count; i > 0; i--)
+            for (int i = al.Count; i > 0; i--)
             {
                 Section sec = (Section)ht[al[i-1]];
                 Console.WriteLine(sec.GetSection());
