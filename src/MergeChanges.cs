@@ -11,10 +11,10 @@ namespace ParseChanges
         /// <summary>
         /// Holds the tick keys of the stored sections, in the order they were added.
         /// </summary>
-        static ArrayList al = new ArrayList();
+        static ArrayList alSecDates = new ArrayList();
         static string separatorLine = null; // Line with "-------------------------------"
         /// <summary>
-        /// Maps tick key to Section. Its keys are the same values as in al.
+        /// Maps tick key to Section. Its keys are the same values as in alSecDates.
         /// </summary>
         static Hashtable htSecs = new Hashtable();
         static void Main(string[] args)
@@ -64,7 +64,7 @@ namespace ParseChanges
                             // the same tick value, from the same or another file, is discarded.
                             if (!htSecs.Contains(lSecDate))
                             {  htSecs.Add(lSecDate, sec);
-                               al.Add(lSecDate);
+                               alSecDates.Add(lSecDate);
                             }
                         }
 
@@ -119,7 +119,7 @@ namespace ParseChanges
                 // Store the last section of the file, which no separator follows, under the same rule
                 if (sec != null && !htSecs.Contains(lSecDate))
                 {  htSecs.Add(lSecDate, sec);
-                   al.Add(lSecDate);
+                   alSecDates.Add(lSecDate);
                 }
             }
 
@@ -134,11 +134,11 @@ namespace ParseChanges
         /// <param name="ht"></param>
         private static void WriteOutSections(Hashtable ht)
         { // Sort descending
-            al.Sort();
+            alSecDates.Sort();
             // Sorted ascending, so walking from the end prints the newest entry first.
-            for (int i = al.Count; i > 0; i--)
+            for (int i = alSecDates.Count; i > 0; i--)
             {
-                Section sec = (Section)ht[al[i-1]];
+                Section sec = (Section)ht[alSecDates[i-1]];
                 Console.WriteLine(sec.GetSection());
             }
         }
