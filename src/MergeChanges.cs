@@ -19,19 +19,15 @@ namespace ParseChanges
         static Hashtable htSecs = new Hashtable();
         static void Main(string[] args)
         {
-            string changesFile = "CASA.changes";
-            if (args.Length > 0) // Check for command line args
-            {changesFile = args[0];
-
-            }
-            else { // Otherwise display usage information
+            if (args.Length == 0) // Without command line args display usage information
+            {
                 Console.WriteLine("Usage: MergeChanges [FullPath\\File1] [FullPath\\File2] ...");
                 return;
             }
             // If one or more args are passed as command line args then loop through the changes files supplied
             for (int i = 0; i < args.Length; i++)
             {
-                changesFile = args[i];
+                string changesFile = args[i];
                 // Reset for each file. A section with no '@' line keeps the key of the previous
                 // section in the same file.
                 long lSecDate = 0;
