@@ -80,7 +80,6 @@ namespace ParseChanges
                         // "CET" and year "2013".
                         string dateSegment = line.Substring(0, line.IndexOf("-"));
                         string[] dmy = dateSegment.Split(new string[] { " ", "  " }, StringSplitOptions.RemoveEmptyEntries);
-                        string sDate = dmy[0];
                         string sMonth = dmy[1];
                         string sDay = dmy[2];
                         string sTime = dmy[3];
